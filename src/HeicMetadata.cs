@@ -105,6 +105,17 @@ namespace WindowsPhotoGalery
         }
 
         /// <summary>
+        /// Only handed from GetFrame to CreateFastMetadataEncoderFromFrameDecode, so no method is
+        /// declared.
+        /// </summary>
+        [ComImport]
+        [Guid("3B16811B-6A43-4EC9-A813-3D930C13B940")]
+        [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        interface IWICBitmapFrameDecode
+        {
+        }
+
+        /// <summary>
         /// Commit must stay in the first slot and GetMetadataQueryWriter in the second.
         /// </summary>
         [ComImport]

@@ -433,6 +433,11 @@ namespace WindowsPhotoGalery
             if (fileDateEditor.IsDropDownOpen)
                 return;
 
+            // Focus passed on to the picker's own text box, as when the editor opens, has not
+            // left the editor.
+            if (fileDateEditor.IsKeyboardFocusWithin)
+                return;
+
             // Попап закрыт → пробуем сохранить
             SaveFileDate();
         }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WindowsPhotoGalery
+{
+    public partial class App : Application
+    {
+    }
+}

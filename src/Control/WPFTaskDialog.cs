@@ -1,0 +1,10 @@
+namespace WindowsPhotoGalery.Control
+{
+    public static class WPFTaskDialog
+    {
+        public enum TitleIcons
+        {
+            Info
+        }
+    }
+}
