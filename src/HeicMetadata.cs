@@ -135,7 +135,7 @@ namespace WindowsPhotoGalery
         /// They occupy the slots before SetMetadataByName.
         /// </summary>
         [ComImport]
-        [Guid("30989668-E1C9-4597-B395-458EEDB808DF")]
+        [Guid("A721791A-0DEF-4D06-BD91-2118BF1DB10B")]
         [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         interface IWICMetadataQueryWriter
         {

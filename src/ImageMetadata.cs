@@ -157,6 +157,18 @@ namespace WindowsPhotoGalery
                 }
                 else
                 {
+                    // As with the favourite, the xmp namespace is declared on the first Description
+                    // start tag when the packet declares it nowhere.
+                    if (xmp.IndexOf("xmlns:xmp=", StringComparison.Ordinal) < 0)
+                    {
+                        int nsStart = xmp.IndexOf("<rdf:Description", StringComparison.Ordinal);
+                        if (nsStart < 0) return false;
+                        int nsEnd = xmp.IndexOf(">", nsStart, StringComparison.Ordinal);
+                        if (nsEnd < 0) return false;
+                        if (xmp[nsEnd - 1] == '/') nsEnd--;
+                        xmp = xmp.Insert(nsEnd, " xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\"");
+                    }
+
                     // The element goes just before the first </rdf:Description>, that is, into the
                     // first Description block.
                     int descEnd = xmp.IndexOf("</rdf:Description>", StringComparison.Ordinal);
@@ -1174,7 +1186,8 @@ namespace WindowsPhotoGalery
                         encoder.Save(outStream);
 
                     // Between Delete and Move no file exists at the image path, which is why the
-                    // finally block checks existence before restoring.
+                    // finally block checks existence before restoring and the catch then keeps
+                    // the side file.
                     File.Delete(fileName);
                     File.Move(tempFile, fileName);
                     return true;
@@ -1182,7 +1195,7 @@ namespace WindowsPhotoGalery
             }
             catch
             {
-                if (File.Exists(tempFile)) File.Delete(tempFile);
+                if (File.Exists(tempFile) && File.Exists(fileName)) File.Delete(tempFile);
                 return false;
             }
             finally

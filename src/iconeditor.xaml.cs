@@ -81,7 +81,11 @@ namespace WindowsPhotoGalery {
             if (selectedFile == null) return;
             selectedFileName = selectedFile;
             // Cleared before the extension check, so any extension other than .ico or .png leaves
-            // an empty list with no selection.
+            // an empty list with no selection. The old entries' bitmaps are disposed first.
+            foreach (ListBoxItemsData item in lbxIcons.Items) {
+                if (item.bmps != null)
+                    item.bmps.Dispose();
+            }
             lbxIcons.Items.Clear();
             string ext = Path.GetExtension(selectedFile).ToLowerInvariant();
             // ico

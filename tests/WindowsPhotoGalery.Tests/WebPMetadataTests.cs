@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Xml;
 using Xunit;
 
 namespace WindowsPhotoGalery.Tests
@@ -58,6 +59,12 @@ namespace WindowsPhotoGalery.Tests
 
             Assert.True(ImageMetadata.SetFavoriteMetadata(path, true));
             Assert.Contains(mark, Encoding.UTF8.GetString(WebPMux.GetXmp(File.ReadAllBytes(path))));
+
+            // A rating added to the favourite's packet, which declares no xmp prefix, stays well-formed XMP.
+            Assert.True(ImageMetadata.SetRating(path, 3));
+            var doc = new XmlDocument();
+            doc.LoadXml(Encoding.UTF8.GetString(WebPMux.GetXmp(File.ReadAllBytes(path))));
+            Assert.Equal("3", doc.GetElementsByTagName("Rating", "http://ns.adobe.com/xap/1.0/")[0].InnerText);
 
             Assert.True(ImageMetadata.SetFavoriteMetadata(path, false));
             Assert.DoesNotContain(mark, Encoding.UTF8.GetString(WebPMux.GetXmp(File.ReadAllBytes(path))));
