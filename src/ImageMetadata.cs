@@ -83,7 +83,7 @@ namespace WindowsPhotoGalery
                     {
                         // The first Rating property with a value in 1..5 wins. Out-of-range ones
                         // are skipped and the scan continues.
-                        if ((int)prop.Tag == (int)ExifLibrary.ExifTag.Rating)
+                        if (prop.Tag == ExifTag.Rating)
                         {
                             int rating = Convert.ToInt32(prop.Value);
                             if (rating >= 1 && rating <= 5) return rating;
@@ -690,7 +690,7 @@ namespace WindowsPhotoGalery
                     for (int i = jpeg.Properties.Count - 1; i >= 0; i--)
                     {
                         var p = jpeg.Properties[i];
-                        if ((int)p.Tag == (int)ExifLibrary.ExifTag.Rating || (int)p.Tag == (int)ExifLibrary.ExifTag.RatingPercent)
+                        if (p.Tag == ExifTag.Rating || p.Tag == ExifTag.RatingPercent)
                         {
                             jpeg.Properties.RemoveAt(i);
                             hasChanges = true;
@@ -757,20 +757,20 @@ namespace WindowsPhotoGalery
 
                 foreach (var p in jpeg.Properties)
                 {
-                    if ((int)p.Tag == (int)ExifLibrary.ExifTag.Rating)
+                    if (p.Tag == ExifTag.Rating)
                     {
                         // Convert.ToInt32 throws on a non-numeric value, and the catch then
                         // returns false without saving.
-                        if (Convert.ToInt32(p.Value) != (int)r)
+                        if (Convert.ToInt32(p.Value) != r)
                         {
                             p.Value = r;
                             changed = true;
                         }
                         ratingExists = true;
                     }
-                    else if ((int)p.Tag == (int)ExifLibrary.ExifTag.RatingPercent)
+                    else if (p.Tag == ExifTag.RatingPercent)
                     {
-                        if (Convert.ToInt32(p.Value) != (int)pct)
+                        if (Convert.ToInt32(p.Value) != pct)
                         {
                             p.Value = pct;
                             changed = true;
@@ -783,13 +783,13 @@ namespace WindowsPhotoGalery
                 // present.
                 if (!ratingExists)
                 {
-                    jpeg.Properties.Add(ExifLibrary.ExifTag.Rating, r);
+                    jpeg.Properties.Add(ExifTag.Rating, r);
                     changed = true;
                 }
 
                 if (!pctExists)
                 {
-                    jpeg.Properties.Add(ExifLibrary.ExifTag.RatingPercent, pct);
+                    jpeg.Properties.Add(ExifTag.RatingPercent, pct);
                     changed = true;
                 }
 
@@ -1064,12 +1064,12 @@ namespace WindowsPhotoGalery
                 // are added below.
                 foreach (var p in jpeg.Properties)
                 {
-                    if ((int)p.Tag == (int)ExifTag.Rating)
+                    if (p.Tag == ExifTag.Rating)
                     {
                         p.Value = ratingValue;
                         ratingExists = true;
                     }
-                    else if ((int)p.Tag == (int)ExifTag.RatingPercent)
+                    else if (p.Tag == ExifTag.RatingPercent)
                     {
                         p.Value = pctValue;
                         pctExists = true;
@@ -1129,10 +1129,9 @@ namespace WindowsPhotoGalery
                     if (meta == null) return false;
                     var val = meta.GetQuery("/tEXt/{str=Favorite}");
                     if (val == null) return false;
-                    var words = ((object)val).ToString();
                     // Only the exact text "1" counts as favourite; any other value reads as not
                     // favourite.
-                    return (words == "1");
+                    return val.ToString() == "1";
                 }
             }
             catch
