@@ -384,15 +384,11 @@ namespace WindowsPhotoGalery
                     return "WIC factory ERROR: 0x" + hr.ToString("X8");
 
                 // Same access rights as SetRating, because Commit rewrites the file.
-                uint desired =
-                    0x80000000u | /* GENERIC_READ */
-                    0x40000000u;  /* GENERIC_WRITE */
-
                 factory.CreateDecoderFromFilename(
                     fileName,
                     IntPtr.Zero,
-                    desired,
-                    0,
+                    GENERIC_READ | GENERIC_WRITE,
+                    WICDecodeMetadataCacheOnDemand,
                     out decoder);
 
                 if (decoder == null)
@@ -430,7 +426,7 @@ namespace WindowsPhotoGalery
                     return "MetadataQueryWriter NULL";
 
                 PROPVARIANT pv = new PROPVARIANT();
-                pv.vt = 18; /* VT_UI2 */
+                pv.vt = VT_UI2;
                 pv.uiVal = 2;
 
                 IntPtr varPtr =
