@@ -479,43 +479,33 @@ namespace WindowsPhotoGalery
                 /* The WIC factory holds files locked */
                 /* until all COM objects are released. */
                 if (qw != null &&
-                    System.Runtime.InteropServices
-                        .Marshal.IsComObject(qw))
+                    Marshal.IsComObject(qw))
                 {
-                    System.Runtime.InteropServices
-                        .Marshal.ReleaseComObject(qw);
+                    Marshal.ReleaseComObject(qw);
                 }
 
                 if (encoder != null &&
-                    System.Runtime.InteropServices
-                        .Marshal.IsComObject(encoder))
+                    Marshal.IsComObject(encoder))
                 {
-                    System.Runtime.InteropServices
-                        .Marshal.ReleaseComObject(encoder);
+                    Marshal.ReleaseComObject(encoder);
                 }
 
                 if (frame != null &&
-                    System.Runtime.InteropServices
-                        .Marshal.IsComObject(frame))
+                    Marshal.IsComObject(frame))
                 {
-                    System.Runtime.InteropServices
-                        .Marshal.ReleaseComObject(frame);
+                    Marshal.ReleaseComObject(frame);
                 }
 
                 if (decoder != null &&
-                    System.Runtime.InteropServices
-                        .Marshal.IsComObject(decoder))
+                    Marshal.IsComObject(decoder))
                 {
-                    System.Runtime.InteropServices
-                        .Marshal.ReleaseComObject(decoder);
+                    Marshal.ReleaseComObject(decoder);
                 }
 
                 if (factory != null &&
-                    System.Runtime.InteropServices
-                        .Marshal.IsComObject(factory))
+                    Marshal.IsComObject(factory))
                 {
-                    System.Runtime.InteropServices
-                        .Marshal.ReleaseComObject(factory);
+                    Marshal.ReleaseComObject(factory);
                 }
             }
         }
