@@ -155,7 +155,7 @@ namespace WindowsPhotoGalery {
             // Fits the source inside the max box while keeping its aspect ratio, and never
             // enlarges it. For example, 256x128 into 48x48 gives min(0.1875, 0.375) = 0.1875, so
             // the result is 48x24. A 10x10 source gets scale 4.8, which is clamped to 1.
-            double scale = Math.Min((double)maxWidth / width, (double)maxHeight / height);
+            double scale = Math.Min(maxWidth / width, maxHeight / height);
             if (scale > 1d)
                 scale = 1d;
             // Max(1, …) keeps each side at least one pixel: 1000x1 into 16x16 would round the
@@ -164,7 +164,7 @@ namespace WindowsPhotoGalery {
             int newHeight = Math.Max(1, (int)Math.Round(height * scale));
             DrawingVisual drawingVisual = new DrawingVisual();
             using (DrawingContext drawingContext = drawingVisual.RenderOpen()) {
-                drawingContext.DrawImage(source, new Rect(0d, 0d, (double)newWidth, (double)newHeight));
+                drawingContext.DrawImage(source, new Rect(0d, 0d, newWidth, newHeight));
             }
             // Rendered at 96 DPI, so pixel size equals the DIP size computed above.
             RenderTargetBitmap resizedImage = new RenderTargetBitmap(newWidth, newHeight, 96d, 96d, PixelFormats.Pbgra32);
@@ -206,16 +206,16 @@ namespace WindowsPhotoGalery {
             if (lbxIcons.SelectedItem == null) return;
             // Tag must be an integer string giving the edge length; Tag "48" appends a new "48x48"
             // entry and leaves the source entry unchanged.
-            int Item = int.Parse(btn.Tag.ToString());
+            int size = int.Parse(btn.Tag.ToString());
             ListboxObject = (ListBoxItemsData)lbxIcons.SelectedItem;
             if (ListboxObject.bmps == null) return;
-            System.Drawing.Bitmap resized = ImageResizeTest.IMGResize.Resize(ListboxObject.bmps, Item, Item);
+            System.Drawing.Bitmap resized = ImageResizeTest.IMGResize.Resize(ListboxObject.bmps, size, size);
             BitmapImage imgData = BitmapToImageSource(resized);
             lbxIcons.Items.Add(new ListBoxItemsData {
-                Title = Item + "x" + Item,
+                Title = size + "x" + size,
                 ImageData = imgData,
                 bmps = resized,
-                itemH = Item
+                itemH = size
             });
             // Selecting the appended entry shows it in the preview.
             lbxIcons.SelectedIndex = lbxIcons.Items.Count - 1;
@@ -305,7 +305,7 @@ namespace WindowsPhotoGalery {
             if (lbxIcons.Items.Count < 2) return;
             // Orders by itemH, largest first: heights 16, 256, 32 become 256, 32, 16.
             // OrderByDescending is stable, so entries of equal height keep their relative order.
-            var sortedItems = System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Cast<ListBoxItemsData>(lbxIcons.Items), delegate(ListBoxItemsData x) { return x.itemH; }).ToList<ListBoxItemsData>();
+            var sortedItems = lbxIcons.Items.Cast<ListBoxItemsData>().OrderByDescending(x => x.itemH).ToList();
             lbxIcons.Items.Clear();
             foreach (ListBoxItemsData item in sortedItems) {
                 lbxIcons.Items.Add(item);
